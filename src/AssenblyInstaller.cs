@@ -37,6 +37,7 @@ namespace jSLCore.VSPackageRegistering
             // Searches the whole SOFTWARE tree, so keys under both the 32-bit and 64-bit views it
             // can reach are found, not just one fixed path.
             var subFolders = hklm.FindSubKey("AssemblyFoldersEx");
+            hklm.Dispose();
             foreach (var exFolder in subFolders)
             {
                 // Key names are upper-cased once so the folder checks below match regardless of
@@ -49,9 +50,11 @@ namespace jSLCore.VSPackageRegistering
                     var subKey = exFolder.OpenSubKey(JslcoreName, true);
                     if(subKey != null)
                     {
+                        subKey.Dispose();
                         exFolder.DeleteSubKeyTree(JslcoreName);
                     }
                 }
+                exFolder.Dispose();
             }
         }
 
@@ -79,6 +82,7 @@ namespace jSLCore.VSPackageRegistering
         {
             var hklm = Registry.LocalMachine.OpenSubKey("SOFTWARE");
             var subFolders = hklm.FindSubKey("AssemblyFoldersEx");
+            hklm.Dispose();
             foreach (var exFolder in subFolders)
             {
                 var name = exFolder.Name.ToUpper();
@@ -90,6 +94,7 @@ namespace jSLCore.VSPackageRegistering
                 {
                     SetValue(path + "SilverLight\\", exFolder);
                 }
+                exFolder.Dispose();
             }
         }
 

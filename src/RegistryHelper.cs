@@ -18,15 +18,17 @@ namespace jSLCore.VSPackageRegistering
             {
                 try
                 {
-                    var subKey = registryKey.OpenSubKey(subKeyName);
-                    if (subKeyName.ToUpper() == name.ToUpper())
+                    using (var subKey = registryKey.OpenSubKey(subKeyName))
                     {
-                        subKeys.Add(registryKey.OpenSubKey(subKeyName, true));
-                    }
-                    else
-                    {
-                        // Descends into keys whose names don't match to find deeper matches.
-                        subKeys.AddRange(FindSubKey(subKey, name));
+                        if (subKeyName.ToUpper() == name.ToUpper())
+                        {
+                            subKeys.Add(registryKey.OpenSubKey(subKeyName, true));
+                        }
+                        else
+                        {
+                            // Descends into keys whose names don't match to find deeper matches.
+                            subKeys.AddRange(FindSubKey(subKey, name));
+                        }
                     }
                 }
                 catch (SecurityException)
